@@ -142,6 +142,8 @@ namespace ProxySettingsLock
             }
             catch
             {
+                // A nonzero exit code reports the failure to callers, as --silent shows no error.
+                Environment.ExitCode = 1;
                 ShowError();
                 return;
             }
