@@ -157,7 +157,7 @@ namespace ProxySettingsLock
                 RegistryRoot.HKCU,
                 RegistryRoot.HKLM,
             };
-            var keys = new string[]
+            var valueNames = new string[]
             {
                 "Proxy",
                 "Autoconfig",
@@ -169,25 +169,25 @@ namespace ProxySettingsLock
                 // Shared static state: every following Exists, Get, Set and Remove call acts on
                 // this hive until it is changed again.
                 ProxySettingPolicyRegistry.rootSelector = root;
-                foreach (var key in keys)
+                foreach (var valueName in valueNames)
                 {
-                    var keyExists = ProxySettingPolicyRegistry.Exists(key);
+                    var valueExists = ProxySettingPolicyRegistry.Exists(valueName);
                     if (unlock)
                     {
                         // A value already set to 0 counts as unlocked and is left alone rather
                         // than deleted.
-                        if (keyExists && !Equals(ProxySettingPolicyRegistry.Get(key), 0))
+                        if (valueExists && !Equals(ProxySettingPolicyRegistry.Get(valueName), 0))
                         {
-                            ProxySettingPolicyRegistry.Remove(key);
+                            ProxySettingPolicyRegistry.Remove(valueName);
                         }
                     }
                     else
                     {
                         // Writes 1 when the value is absent or is 0, so rerunning a lock leaves
                         // other nonzero values untouched.
-                        if (!keyExists || Equals(ProxySettingPolicyRegistry.Get(key), 0))
+                        if (!valueExists || Equals(ProxySettingPolicyRegistry.Get(valueName), 0))
                         {
-                            ProxySettingPolicyRegistry.Set(key, 1, RegistryValueKind.DWord);
+                            ProxySettingPolicyRegistry.Set(valueName, 1, RegistryValueKind.DWord);
                         }
                     }
                 }
