@@ -32,7 +32,7 @@ namespace ProxySettingsLock
         /// Hive name prefixed to full paths for the static Registry.SetValue and GetValue calls,
         /// which take a full key path instead of a RegistryKey.
         /// </summary>
-        public static string userRoot
+        public static string rootName
         {
             get
             {
@@ -56,21 +56,21 @@ namespace ProxySettingsLock
         }
         public static void Set(string key, string valueName, object value, RegistryValueKind valueKind = RegistryValueKind.Unknown)
         {
-            var internalKey = userRoot + @"\" + subKey;
+            var keyPath = rootName + @"\" + subKey;
             if (!string.IsNullOrEmpty(key))
             {
-                internalKey += @"\" + key;
+                keyPath += @"\" + key;
             }
             // Unknown is -1 and enum values below 1 fall through, so only an explicit kind is
             // passed on; otherwise the kind is inferred from the value's type.
             if (valueKind > 0)
             {
                 // SetValue creates any missing keys along the path.
-                Registry.SetValue(internalKey, valueName, value, valueKind);
+                Registry.SetValue(keyPath, valueName, value, valueKind);
             }
             else
             {
-                Registry.SetValue(internalKey, valueName, value);
+                Registry.SetValue(keyPath, valueName, value);
             }
         }
 
@@ -128,14 +128,14 @@ namespace ProxySettingsLock
         }
         public static object Get(string key, string valueName)
         {
-            var internalKey = userRoot + @"\" + subKey;
+            var keyPath = rootName + @"\" + subKey;
             if (!string.IsNullOrEmpty(key))
             {
-                internalKey += @"\" + key;
+                keyPath += @"\" + key;
             }
             // Returns null when the value is absent; when the key itself is missing, the static
             // GetValue also returns null.
-            return Registry.GetValue(internalKey, valueName, null);
+            return Registry.GetValue(keyPath, valueName, null);
         }
         #endregion
     }
