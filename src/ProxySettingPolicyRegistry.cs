@@ -61,9 +61,9 @@ namespace ProxySettingsLock
             {
                 keyPath += @"\" + key;
             }
-            // Unknown is -1 and enum values below 1 fall through, so only an explicit kind is
-            // passed on; otherwise the kind is inferred from the value's type.
-            if (valueKind > 0)
+            // Unknown (0) and None (-1) fall through, so only an explicit kind is passed on;
+            // otherwise the kind is inferred from the value's type.
+            if (valueKind > RegistryValueKind.Unknown)
             {
                 // SetValue creates any missing keys along the path.
                 Registry.SetValue(keyPath, valueName, value, valueKind);
